@@ -214,8 +214,7 @@ namespace ScaffoldMsmsImportExport
 
         static string ToColumnLetter(int column)
         {
-            // The check allows 26, which would produce the character after 'Z'.
-            if (column > 26) throw new ArgumentException(Resources.ColumnIndexTooHigh, "column");
+            if (column > 25) throw new ArgumentException(Resources.ColumnIndexTooHigh, "column");
             return char.ConvertFromUtf32('A' + column);
         }
     }
