@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel.Composition.Hosting;
 using System.Globalization;
 using System.IO;
@@ -55,8 +56,8 @@ namespace ScaffoldMsmsImportExport.Tests
             using (var catalog = new AssemblyCatalog(typeof(MsmsReaderApi).Assembly))
             using (var container = new CompositionContainer(catalog))
             {
-                var import = container.GetExports<Func<System.Collections.Generic.IEnumerable<System.Collections.Generic.IDictionary<string, object>>>,
-                    System.Collections.Generic.IDictionary<string, object>>("Nonlinear.Rothbury.Lcms.ProteinIdImportMethod2").Single();
+                var import = container.GetExports<Func<IEnumerable<IDictionary<string, object>>>, IDictionary<string, object>>(
+                    "Nonlinear.Rothbury.Lcms.ProteinIdImportMethod2").Single();
                 Assert.Equal("Scaffold Spectrum Report", import.Metadata["Title"]);
             }
         }
