@@ -80,7 +80,7 @@ namespace ScaffoldMsmsImportExport
         /// assembly. A missing file, element or directory, or any load error, falls back to the
         /// default title.
         /// </summary>
-        static string ScoreColoumnTitle()
+        static string ScoreColumnTitle()
         {
             XNamespace ns = "http://www.nonlinear.com/SpectrumReport/config/1.0";
             XName scaffoldConfigXName = ns + "scaffoldConfig";
@@ -127,7 +127,7 @@ namespace ScaffoldMsmsImportExport
                     mreader = new SpectrumReportReader
                     {
                         SpectrumName = parser.RequiredColumn("Spectrum name"),
-                        PeptideProbability = parser.RequiredColumn(ScoreColoumnTitle()),
+                        PeptideProbability = parser.RequiredColumn(ScoreColumnTitle()),
                         PeptideSequence = parser.RequiredColumn("Peptide sequence"),
                         PreviousAminoAcid = parser.RequiredColumn("Previous amino acid"),
                         FollowingAminoAcid = parser.RequiredColumn("Next amino acid"),
@@ -232,21 +232,21 @@ namespace ScaffoldMsmsImportExport
         /// Proteins are shared across rows by accession. A description or mass (-1 meaning unknown)
         /// fills in only missing values and never overwrites a known one.
         /// </summary>
-        ProteinInformation FindAndUpdateProtein(ProteinInformation discoverdProtein)
+        ProteinInformation FindAndUpdateProtein(ProteinInformation discoveredProtein)
         {
             ProteinInformation protein;
-            if (!proteins.TryGetValue(discoverdProtein.Accession, out protein))
+            if (!proteins.TryGetValue(discoveredProtein.Accession, out protein))
             {
-                protein = discoverdProtein;
-                proteins.Add(discoverdProtein.Accession, protein);
+                protein = discoveredProtein;
+                proteins.Add(discoveredProtein.Accession, protein);
             }
-            if (string.IsNullOrEmpty(protein.Description) && !string.IsNullOrEmpty(discoverdProtein.Description))
+            if (string.IsNullOrEmpty(protein.Description) && !string.IsNullOrEmpty(discoveredProtein.Description))
             {
-                protein.Description = discoverdProtein.Description;
+                protein.Description = discoveredProtein.Description;
             }
-            if (protein.Mass == -1 && discoverdProtein.Mass != -1)
+            if (protein.Mass == -1 && discoveredProtein.Mass != -1)
             {
-                protein.Mass = discoverdProtein.Mass;
+                protein.Mass = discoveredProtein.Mass;
             }
             return protein;
         }
