@@ -119,12 +119,12 @@ namespace ScaffoldMsmsImportExport
         /// </summary>
         public static IEnumerable<TitledPeptideSearchHit> Read(TsvReader parser)
         {
-            SpectrumReportReader mreader = null;
-            while (mreader == null && parser.MoveNext() && parser.Current != null)
+            SpectrumReportReader reader = null;
+            while (reader == null && parser.MoveNext() && parser.Current != null)
             {
                 if (parser.Current.Any() && string.Equals(parser.Current[0], "Experiment name", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    mreader = new SpectrumReportReader
+                    reader = new SpectrumReportReader
                     {
                         SpectrumName = parser.RequiredColumn("Spectrum name"),
                         PeptideProbability = parser.RequiredColumn(ScoreColumnTitle()),
@@ -144,7 +144,7 @@ namespace ScaffoldMsmsImportExport
             }
             // ToList forces ReadHits to run now, while the parser is still open; a lazy sequence
             // would read a disposed parser.
-            return mreader != null ? mreader.ReadHits(parser).ToList() : Enumerable.Empty<TitledPeptideSearchHit>();
+            return reader != null ? reader.ReadHits(parser).ToList() : Enumerable.Empty<TitledPeptideSearchHit>();
         }
 
         IEnumerable<TitledPeptideSearchHit> ReadHits(TsvReader parser)
