@@ -209,12 +209,10 @@ namespace ScaffoldMsmsImportExport
             description = otherAccessions.Any()
                 ? string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} [{1}]", description, accessions)
                 : description;
-            var protein = FindAndUpdateProtein(new ProteinInformation(accession, description, proteinMass));
-            yield return protein;
-            foreach (string oAccession in otherAccessions)
+            yield return FindAndUpdateProtein(new ProteinInformation(accession, description, proteinMass));
+            foreach (string otherAccession in otherAccessions)
             {
-                var secondAccession = FindAndUpdateProtein(new ProteinInformation(oAccession));
-                yield return secondAccession;
+                yield return FindAndUpdateProtein(new ProteinInformation(otherAccession));
             }
             string otherProteins = parser.ReadString(OtherProteins);
             if (!string.IsNullOrEmpty(otherProteins))
@@ -222,8 +220,7 @@ namespace ScaffoldMsmsImportExport
                 // Entries are split on commas and used as they stand, with no trimming.
                 foreach (string otherProtein in otherProteins.Trim('\"').Split(','))
                 {
-                    var otherProteinInfo = FindAndUpdateProtein(new ProteinInformation(otherProtein));
-                    yield return otherProteinInfo;
+                    yield return FindAndUpdateProtein(new ProteinInformation(otherProtein));
                 }
             }
         }
