@@ -24,7 +24,7 @@ namespace ScaffoldMsmsImportExport
         private static object EntryType(string entry)
         {
             // Empty cells remain empty strings.
-            object type = entry;
+            object value = entry;
             if (entry.Length > 0)
             {
                 var multiplier = 1.0;
@@ -33,7 +33,7 @@ namespace ScaffoldMsmsImportExport
                 // '%' elsewhere leaves the text unchanged.
                 if (entry.IndexOf('%') == entry.Length - 1)
                 {
-                    numberEntry = (numberEntry.Left(numberEntry.Length - 1));
+                    numberEntry = numberEntry.Left(numberEntry.Length - 1);
                     multiplier = 0.01;
                 }
                 double numberValue;
@@ -42,14 +42,14 @@ namespace ScaffoldMsmsImportExport
                 // including "abc%", stays as the original string.
                 if (double.TryParse(numberEntry, out numberValue))
                 {
-                    type = numberValue * multiplier;
+                    value = numberValue * multiplier;
                 }
                 else if (bool.TryParse(entry, out boolValue))
                 {
-                    type = boolValue;
+                    value = boolValue;
                 }
             }
-            return type;
+            return value;
         }
     }
 }
