@@ -204,10 +204,10 @@ namespace ScaffoldMsmsImportExport
         {
             if (column < 1) throw new ArgumentException(Resources.ColumnIndexTooLow, "column");
             int remainder;
-            int columnL = Math.DivRem(column - 1, 26, out remainder);
+            int leadingLetter = Math.DivRem(column - 1, 26, out remainder);
             var cell = new StringBuilder(2);
-            if (columnL > 0)
-                cell.Append(ToColumnLetter(columnL - 1));
+            if (leadingLetter > 0)
+                cell.Append(ToColumnLetter(leadingLetter - 1));
             cell.Append(ToColumnLetter(remainder));
             return cell.ToString();
         }
